@@ -58,7 +58,7 @@ public sealed class ShieldsPolicy
         }
 
         if (shields.EffectiveBlockScripts && type == ResourceType.Script)
-            return new Verdict(VerdictKind.Block, Rule: "script");
+            return new Verdict(VerdictKind.Block, Reason: "script");
 
         var tracker = shields.EffectiveTrackers;
         // Documents never reach the filter engine; they are only redirected or allowed.
@@ -71,7 +71,7 @@ public sealed class ShieldsPolicy
         if (!decision.Block)
             return Verdict.Allow;
 
-        // Standard blocks only third-party matches, while Strict also blocks first-party ones.
+        // Standard blocks only third-party matches, while Aggressive also blocks first-party ones.
         if (tracker == TrackerMode.Standard && !req.ThirdParty)
             return Verdict.Allow;
 
@@ -80,7 +80,7 @@ public sealed class ShieldsPolicy
         if (engine.IsPageAllowed(pageUrl))
             return Verdict.Allow;
 
-        return new Verdict(VerdictKind.Block, Rule: decision.Rule?.Text);
+        return new Verdict(VerdictKind.Block, Reason: decision.Rule?.Text);
     }
 
     public CosmeticResult CosmeticFor(string pageUrl)

@@ -2,15 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace BravaRio.Core.Shields;
 
-public enum TrackerMode { Off, Standard, Strict }
-
-public enum CookieMode
-{
-    AllowAll,
-    BlockAllThirdParty,
-    BlockUnlessBanner,
-}
-
 /// <summary>
 /// Record equality compares all seven stored settings. ShieldsStore.Set relies on it to drop
 /// overrides equal to the default.
@@ -25,7 +16,7 @@ public sealed record SiteShields
     public bool BlockScripts { get; init; }
     public bool Fingerprinting { get; init; } = true;
     /// <summary>
-    /// Defaults to AllowAll, the first member.
+    /// Defaults to BlockThirdParty, the zero member.
     /// </summary>
     public CookieMode Cookies { get; init; }
     public bool CleanUrls { get; init; } = true;

@@ -310,7 +310,7 @@ public sealed class SettingsDialog : NeonWindow
             {
                 // Any value other than Off or Aggressive is shown as standard.
                 parts.Add("Tracker: " + entry.Trackers switch { TrackerMode.Off => "aus", TrackerMode.Aggressive => "aggressiv", _ => "Standard" });
-                parts.Add("Cookies: " + (entry.Cookies == CookieMode.Block ? "alle blockiert" : entry.Cookies == CookieMode.Allow ? "alle erlaubt" : "Drittanbieter blockiert"));
+                parts.Add("Cookies: " + (entry.Cookies == CookieMode.BlockAll ? "alle blockiert" : entry.Cookies == CookieMode.AllowAll ? "alle erlaubt" : "Drittanbieter blockiert"));
                 // Only the exceptions to the usual protection are listed, so a host with all
                 // protections on shows just trackers and cookies.
                 if (!entry.HttpsUpgrade) parts.Add("kein HTTPS-Upgrade");

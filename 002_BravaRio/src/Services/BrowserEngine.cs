@@ -207,12 +207,12 @@ public sealed class BrowserEngine
                 // earlier Block.
                 ctx.SetContentSetting(origin, null, ContentSettingTypes.Javascript,
                     shields.EffectiveBlockScripts ? ContentSettingValues.Block : ContentSettingValues.Default);
-                var dlg = shields.EffectiveCookies == CookieMode.Block ? ContentSettingValues.Block : ContentSettingValues.Default;
+                var dlg = shields.EffectiveCookies == CookieMode.BlockAll ? ContentSettingValues.Block : ContentSettingValues.Default;
                 ctx.SetContentSetting(origin, null, ContentSettingTypes.Cookies, dlg);
-                // Here the origin is the secondary (top-level) pattern. Strict sets Allow there;
+                // Here the origin is the secondary (top-level) pattern. AllowAll sets Allow there;
                 // every other mode resets to Default.
                 ctx.SetContentSetting(null, origin, ContentSettingTypes.Cookies,
-                    shields.EffectiveCookies == CookieMode.Strict
+                    shields.EffectiveCookies == CookieMode.AllowAll
                         ? ContentSettingValues.Allow : ContentSettingValues.Default);
             }
             catch { }
