@@ -42,7 +42,7 @@ internal static class RegexLiteral
                 char next = pattern[i + 1];
                 i++;
                 // Buchstabe oder Ziffer nach dem \ ist Sonderbedeutung, nicht der Buchstabe: \d, \w, \L …
-                if (!char.IsAsciiLetterOrDigit(next)) lit = next;
+                if (!char.IsAsciiLetterOrDigit(next)) lit = next; else Close();
             }
             else if (c == '[')
             {
