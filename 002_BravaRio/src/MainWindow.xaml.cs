@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     {
         // A popup control passed in is always a Chromium browser, so its engine is fixed
         // regardless of kind.
-        var tabKind = popup is not null ? TabEngine.Chromium : kind ?? _engine.EngineFor(url, isPrivate);
+        var tabKind = popup is not null ? TabEngine.Chromium : kind ?? _engine.EngineFor(url, isPrivate, TabEngine.Chromium);
         var tab = new BrowserTab(_engine, isPrivate, tabKind, popup);
         tab.NewTabRequested += (from, target, background)
             => AddTab(target, !background, from.IsPrivate, _tabs.IndexOf(from) + 1);

@@ -114,7 +114,6 @@ public interface IFindHandler { }
 public interface IJsDialogHandler { }
 public interface IPermissionHandler { }
 public interface ILifeSpanHandler { }
-public interface IDownloadHandler { }
 public interface IContextMenuHandler { }
 
 public interface IRenderProcessMessageHandler
@@ -123,4 +122,64 @@ public interface IRenderProcessMessageHandler
     void OnContextReleased(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame);
     void OnFocusedNodeChanged(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IDomNode? node);
     void OnUncaughtException(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, JavascriptException exception);
+}
+
+// Implemented by the program's download list; the stand-in starts no download.
+public interface IDownloadHandler
+{
+    bool OnBeforeDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IBeforeDownloadCallback callback);
+    void OnDownloadUpdated(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IDownloadItemCallback callback);
+}
+
+public class DownloadItem
+{
+    public int Id { get; set; }
+    public string SuggestedFileName { get; set; } = "";
+    public string FullPath { get; set; } = "";
+    public long ReceivedBytes { get; set; }
+    public long TotalBytes { get; set; }
+    public bool IsInProgress { get; set; }
+    public bool IsComplete { get; set; }
+    public bool IsCancelled { get; set; }
+}
+
+public interface IBeforeDownloadCallback : IDisposable
+{
+    void Continue(string downloadPath, bool showDialog);
+}
+
+public interface IDownloadItemCallback
+{
+    void Cancel();
+}
+
+public interface IContextMenuParams
+{
+    string LinkUrl { get; }
+    string SelectionText { get; }
+}
+
+public interface IMenuModel
+{
+    int Count { get; }
+    bool AddSeparator();
+    bool AddItem(CefMenuCommand commandId, string label);
+}
+
+// Commands from UserFirst on are the program's own menu entries.
+public enum CefMenuCommand { UserFirst = 26500 }
+
+// Only passed through by the program.
+public enum CefEventFlags { }
+
+public class LoadingStateChangedEventArgs(bool isLoading) : EventArgs
+{
+    public bool IsLoading { get; } = isLoading;
+}
+
+public class FrameLoadEndEventArgs(IFrame frame, int httpStatusCode) : EventArgs
+{
+    public IFrame Frame { get; } = frame;
+    public string Url => Frame.Url;
+    public int HttpStatusCode { get; } = httpStatusCode;
 }

@@ -63,3 +63,12 @@ public class PermissionHandler : IPermissionHandler
         ulong promptId, string requestingOrigin, PermissionRequestType requestedPermissions,
         IPermissionPromptCallback callback) => false;
 }
+
+public class ContextMenuHandler : IContextMenuHandler
+{
+    protected virtual void OnBeforeContextMenu(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame,
+        IContextMenuParams parameters, IMenuModel model) { }
+
+    protected virtual bool OnContextMenuCommand(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame,
+        IContextMenuParams parameters, CefMenuCommand commandId, CefEventFlags eventFlags) => false;
+}

@@ -1,5 +1,6 @@
 // Stand-in for CefSharp (Chromium), which no registry here serves: the browser element is a plain
 // WPF control that renders nothing; the handlers assigned to it stay on it.
+using System.Windows;
 using System.Windows.Controls;
 
 namespace CefSharp.Wpf;
@@ -16,6 +17,15 @@ public class ChromiumWebBrowser : Control, IWebBrowser, IDisposable
     public IRenderProcessMessageHandler? RenderProcessMessageHandler { get; set; }
     public ILoadHandler? LoadHandler { get; set; }
     public IContextMenuHandler? MenuHandler { get; set; }
+    public IRequestContext? RequestContext { get; set; }
+
+    // Declared for the program's handlers; the element never loads a page, so none is raised.
+#pragma warning disable CS0067
+    public event DependencyPropertyChangedEventHandler? AddressChanged;
+    public event DependencyPropertyChangedEventHandler? TitleChanged;
+    public event EventHandler<LoadingStateChangedEventArgs>? LoadingStateChanged;
+    public event EventHandler<FrameLoadEndEventArgs>? FrameLoadEnd;
+#pragma warning restore CS0067
 
     public string Address { get; set; } = "";
     public double ZoomLevel { get; set; }

@@ -59,17 +59,17 @@ public sealed class SettingsDialog : NeonWindow
         foreach (var (id, icon, label) in Pages)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal };
-            row.Children.Add(new TextBlock { Text = icon, Width = 26, FontSize = 14, VerticalAlignment = VerticalAlignment.Center }.BindRes(TextBlock.FontFamilyProperty, "IconFont")
-                .BindRes(TextBlock.ForegroundProperty, "Accent"));
+            row.Children.Add(new TextBlock { Text = icon, Width = 26, FontSize = 14, VerticalAlignment = VerticalAlignment.Center }.WithResource(TextBlock.FontFamilyProperty, "IconFont")
+                .WithResource(TextBlock.ForegroundProperty, "Accent"));
             row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center });
-            var tab = new Button { Content = row, Tag = id, Margin = new Thickness(0, 0, 0, 2) }.BindStyle("PanelRow");
+            var tab = new Button { Content = row, Tag = id, Margin = new Thickness(0, 0, 0, 2) }.WithResource(FrameworkElement.StyleProperty, "PanelRow");
             tab.Click += (_, _) => Show(id);
             _nav.Children.Add(tab);
         }
         DockPanel.SetDock(_nav, Dock.Left);
         shell.Children.Add(_nav);
 
-        var close = new Button { Content = "Schließen", IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) }.BindStyle("PrimaryButton");
+        var close = new Button { Content = "Schließen", IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) }.WithResource(FrameworkElement.StyleProperty, "PrimaryButton");
         // Closed below flushes as well, so this path flushes twice. Flush must tolerate repeated
         // calls.
         close.Click += (_, _) => { _engine.Data.Flush(); DialogResult = true; };
@@ -97,7 +97,7 @@ public sealed class SettingsDialog : NeonWindow
             // The active tab is matched by the Tag set in the constructor. Clearing the local
             // value lets the style's background apply again to the other tabs.
             if ((string?)b.Tag == id)
-                b.BindRes(Control.BackgroundProperty, "Bg3");
+                b.WithResource(Control.BackgroundProperty, "Bg3");
             else
                 ((DependencyObject)b).ClearValue(Control.BackgroundProperty);
         }
@@ -230,7 +230,7 @@ public sealed class SettingsDialog : NeonWindow
                 Text = $"{info.Description}  ·  {status}  ·  Lizenz: {info.License}",
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap,
-            }.BindRes(TextBlock.ForegroundProperty, state.Error is not null ? "Danger" : "TextMute");
+            }.WithResource(TextBlock.ForegroundProperty, state.Error is not null ? "Danger" : "TextMute");
             panel.Children.Add(line);
             box.Content = panel;
             var id = info.Id;
@@ -261,7 +261,7 @@ public sealed class SettingsDialog : NeonWindow
             TextWrapping = TextWrapping.NoWrap,
             VerticalContentAlignment = VerticalAlignment.Top,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        }.BindRes(Control.FontFamilyProperty, "MonoFont");
+        }.WithResource(Control.FontFamilyProperty, "MonoFont");
         custom.LostFocus += (_, _) =>
         {
             // An unchanged text skips the rebuild, because every focus change would otherwise
@@ -317,7 +317,7 @@ public sealed class SettingsDialog : NeonWindow
                 if (!entry.Fingerprinting) parts.Add("Fingerprinting erlaubt");
                 if (entry.BlockScripts) parts.Add("Skripte blockiert");
             }
-            text.Children.Add(new TextBlock { Text = string.Join(" · ", parts), FontSize = 11 }.BindRes(TextBlock.ForegroundProperty, entry.Enabled ? "TextMute" : "Warning"));
+            text.Children.Add(new TextBlock { Text = string.Join(" · ", parts), FontSize = 11 }.WithResource(TextBlock.ForegroundProperty, entry.Enabled ? "TextMute" : "Warning"));
             row.Children.Add(text);
             p.Children.Add(row);
         }
@@ -369,7 +369,7 @@ public sealed class SettingsDialog : NeonWindow
             Text = "Gespeichert in: " + ProfileSession.Store.VaultOf(session.Info.Id) +
                    "\nWährend BravaRio läuft, liegt das Profil entschlüsselt hier (wird beim Beenden gelöscht): " + session.WorkDir +
                    (session.LastSavedUtc is { } t ? $"\nZuletzt gesichert: {t.ToLocalTime():HH:mm:ss}" : ""),
-        }.BindRes(TextBlock.ForegroundProperty, "TextMute");
+        }.WithResource(TextBlock.ForegroundProperty, "TextMute");
         p.Children.Add(info);
         var saveNow = new Button { Content = "Jetzt sichern", Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         saveNow.Click += async (_, _) =>
@@ -397,7 +397,7 @@ public sealed class SettingsDialog : NeonWindow
         if (!EdgeRuntime.IsAvailable)
         {
             p.Children.Add(Hint("Die WebView2-Laufzeit von Microsoft ist auf diesem PC nicht installiert (unter Windows 10/11 normalerweise vorhanden). " +
-                                "Ohne sie gibt es keine Erweiterungen und kein Netflix & Co.").BindRes(TextBlock.ForegroundProperty, "Warning"));
+                                "Ohne sie gibt es keine Erweiterungen und kein Netflix & Co.").WithResource(TextBlock.ForegroundProperty, "Warning"));
             var getWebView = new Button { Content = "WebView2-Laufzeit herunterladen", HorizontalAlignment = HorizontalAlignment.Left };
             getWebView.Click += (_, _) =>
             {
@@ -418,7 +418,7 @@ public sealed class SettingsDialog : NeonWindow
                              "(chromewebstore.google.com/detail/…) oder ihre ID"));
         var storeRow = new DockPanel();
         var install = new Button { Content = "Installieren", Margin = new Thickness(8, 0, 0, 0) };
-        install.BindStyle("PrimaryButton");
+        install.WithResource(FrameworkElement.StyleProperty, "PrimaryButton");
         DockPanel.SetDock(install, Dock.Right);
         storeRow.Children.Add(install);
         var input = new TextBox();
@@ -426,7 +426,7 @@ public sealed class SettingsDialog : NeonWindow
         p.Children.Add(storeRow);
 
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0), FontSize = 11.5 }
-            .BindRes(TextBlock.ForegroundProperty, "TextDim");
+            .WithResource(TextBlock.ForegroundProperty, "TextDim");
         // RunInstallAsync finds the status line of the redrawn page by this tag. The captured
         // `status` belongs to the page that Show discarded.
         status.Tag = "status";
@@ -490,7 +490,7 @@ public sealed class SettingsDialog : NeonWindow
             }
 
             var toggle = new CheckBox { IsChecked = ext.Enabled, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0), ToolTip = "An/Aus" };
-            toggle.BindStyle("ToggleSwitch");
+            toggle.WithResource(FrameworkElement.StyleProperty, "ToggleSwitch");
             toggle.Click += async (_, _) =>
             {
                 // Failures are only logged; the page is not redrawn.
@@ -510,7 +510,7 @@ public sealed class SettingsDialog : NeonWindow
                 Text = $"Version {ext.Version} · Manifest V{manifest?.ManifestVersion ?? 0} · {ext.Source}" + (manifest?.Description is { Length: > 0 } dsc ? "\n" + dsc : ""),
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap,
-            }.BindRes(TextBlock.ForegroundProperty, "TextMute"));
+            }.WithResource(TextBlock.ForegroundProperty, "TextMute"));
             items.Children.Add(text);
             p.Children.Add(items);
         }
@@ -524,7 +524,7 @@ public sealed class SettingsDialog : NeonWindow
         {
             install.IsEnabled = false;
             // Resets a red colour left from a failed earlier attempt.
-            status.BindRes(TextBlock.ForegroundProperty, "TextDim");
+            status.WithResource(TextBlock.ForegroundProperty, "TextDim");
             status.Text = "Wird installiert …";
             try
             {
@@ -540,7 +540,7 @@ public sealed class SettingsDialog : NeonWindow
             catch (Exception ex)
             {
                 App.Log(ex);
-                status.BindRes(TextBlock.ForegroundProperty, "Danger");
+                status.WithResource(TextBlock.ForegroundProperty, "Danger");
                 // Format errors already carry a message meant for the user; other messages get a
                 // prefix.
                 status.Text = ex is CrxFormatException ? ex.Message : "Installation fehlgeschlagen: " + ex.Message;
@@ -551,8 +551,8 @@ public sealed class SettingsDialog : NeonWindow
     }
 
     private static TextBlock Heading(string text) => new() { Text = text, FontSize = 19, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) };
-    private static TextBlock Hint(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8), LineHeight = 18 }.BindRes(TextBlock.ForegroundProperty, "TextDim");
-    private static TextBlock Label(string text) => new TextBlock { Text = text, Margin = new Thickness(0, 14, 0, 5), FontSize = 12 }.BindRes(TextBlock.ForegroundProperty, "TextDim");
+    private static TextBlock Hint(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8), LineHeight = 18 }.WithResource(TextBlock.ForegroundProperty, "TextDim");
+    private static TextBlock Label(string text) => new TextBlock { Text = text, Margin = new Thickness(0, 14, 0, 5), FontSize = 12 }.WithResource(TextBlock.ForegroundProperty, "TextDim");
 
     /// <summary>
     /// Uses Click rather than Checked and Unchecked, so setting the initial value never calls
