@@ -27,7 +27,7 @@ public sealed class ExtensionCatalogTests : IDisposable
 
         var m = ExtensionManifest.Read(_dir, "de");
         Assert.Equal(("Werbeblocker", "Von Ada.", 3), (m.Name, m.Description, m.ManifestVersion));
-        Assert.Equal(("options.html", "i128.png"), (m.OptionsPath, m.IconPath));
+        Assert.Equal(("options.html", "i128.png", "1.2", null), (m.OptionsPath, m.IconPath, m.Version, m.PopupPath));
         Assert.Equal("Ad blocker", ExtensionManifest.Read(_dir, "fr").Name);
     }
 
@@ -36,9 +36,9 @@ public sealed class ExtensionCatalogTests : IDisposable
     {
         Assert.Throws<CrxFormatException>(() => ExtensionManifest.Read(_dir, "de"));
         Write("manifest.json", "{ \"name\": \"Alt\", \"manifest_version\": 2, \"options_page\": \"opt.html\","
-            + " \"browser_action\": { \"default_icon\": \"a.png\" } }");
+            + " \"browser_action\": { \"default_icon\": \"a.png\", \"default_popup\": \"/pop.html\" } }");
         var m = ExtensionManifest.Read(_dir, "de");
-        Assert.Equal(("Alt", "opt.html", "a.png", ""), (m.Name, m.OptionsPath, m.IconPath, m.Description));
+        Assert.Equal(("Alt", "opt.html", "a.png", "", "pop.html"), (m.Name, m.OptionsPath, m.IconPath, m.Description, m.PopupPath));
 
         Write("manifest.json", "{ \"name\": ");
         Assert.Throws<CrxFormatException>(() => ExtensionManifest.Read(_dir, "de"));

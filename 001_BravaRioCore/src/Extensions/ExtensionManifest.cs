@@ -12,10 +12,13 @@ public sealed class ExtensionManifest
     private static readonly Regex Message = new(@"__MSG_([A-Za-z0-9_@]+?)__", RegexOptions.CultureInvariant);
 
     public string Name { get; private init; } = "";
+    public string Version { get; private init; } = "";
     public string Description { get; private init; } = "";
     public int ManifestVersion { get; private init; }
     /// <summary>Path inside the extension, without a leading '/'.</summary>
     public string? OptionsPath { get; private init; }
+    /// <summary>The toolbar button's popup page (MV3 "action", MV2 "browser_action"/"page_action").</summary>
+    public string? PopupPath { get; private init; }
     /// <summary>Path inside the extension of its largest declared icon.</summary>
     public string? IconPath { get; private init; }
 
@@ -39,8 +42,11 @@ public sealed class ExtensionManifest
         return new ExtensionManifest
         {
             Name = Text(m["name"]),
+            Version = Str(m["version"]) ?? "",
             Description = Text(m["description"]),
             ManifestVersion = m["manifest_version"] is JsonValue v && v.TryGetValue<int>(out var n) ? n : 0,
+            PopupPath = new[] { "action", "browser_action", "page_action" }
+                .Select(k => Str((m[k] as JsonObject)?["default_popup"])).FirstOrDefault(x => x is { Length: > 0 })?.TrimStart('/'),
             OptionsPath = (Str(m["options_page"]) ?? Str((m["options_ui"] as JsonObject)?["page"]))?.TrimStart('/'),
             IconPath = (Icon(m["icons"]) ?? Icon((m["action"] as JsonObject)?["default_icon"])
                         ?? Icon((m["browser_action"] as JsonObject)?["default_icon"]))?.TrimStart('/'),

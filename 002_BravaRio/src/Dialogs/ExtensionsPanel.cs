@@ -66,7 +66,7 @@ public sealed class ExtensionsPanel : Wpf.Primitives.Popup
                 ExtensionManifest? manifest = null;
                 try { manifest = ExtensionManifest.Read(folder, "de"); } catch (CrxFormatException) { }
                 // The popup page comes first; an extension without one opens its options.
-                var page = PopupOf(folder) ?? manifest?.OptionsPath;
+                var page = manifest?.PopupPath ?? manifest?.OptionsPath;
 
                 var row = new DockPanel();
                 var icon = Icon(folder, manifest?.IconPath, 20);
@@ -114,16 +114,6 @@ public sealed class ExtensionsPanel : Wpf.Primitives.Popup
             Text = "\uEA86", FontSize = size * 0.7, Width = size, TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         }.WithResource(TextBlock.FontFamilyProperty, "IconFont").WithResource(TextBlock.ForegroundProperty, "Accent");
-    }
-
-    /// <summary>The popup page of the toolbar button (MV3 "action", MV2 "browser_action"/"page_action").</summary>
-    private static string? PopupOf(string folder)
-    {
-        var manifest = EdgeRuntime.ReadManifest(folder);
-        foreach (var key in new[] { "action", "browser_action", "page_action" })
-            if ((manifest?[key] as System.Text.Json.Nodes.JsonObject)?["default_popup"]?.ToString() is { Length: > 0 } popup)
-                return popup;
-        return null;
     }
 
     private static TextBlock Note(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }

@@ -1,7 +1,5 @@
 using System.IO;
 using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
 using BravaRio.Core.Extensions;
 
@@ -163,7 +161,7 @@ public sealed class EdgeRuntime
             var ext = new InstalledExtension
             {
                 Id = added.Id, Name = added.Name, Source = source, Folder = name,
-                Version = ReadManifest(folder)?["version"]?.ToString() ?? "",
+                Version = ExtensionManifest.Read(folder, "de").Version,
             };
             // An update replaces the entry, and the old version's folder goes with it.
             catalog.Add(ext);
@@ -193,17 +191,6 @@ public sealed class EdgeRuntime
         if (have is not null) await have.EnableAsync(enabled);
         // A disabled extension is not loaded at start, so switching it on adds it.
         else if (enabled && catalog.Find(id) is { } ext) await profile.AddBrowserExtensionAsync(catalog.FolderOf(ext));
-    }
-
-    /// <summary>The manifest.json of an extension folder, or null when it can't be read.</summary>
-    internal static JsonObject? ReadManifest(string folder)
-    {
-        try
-        {
-            return JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json")), null,
-                new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return null; }
     }
 
     static void CopyFolder(string source, string target)
