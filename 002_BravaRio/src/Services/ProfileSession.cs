@@ -6,7 +6,8 @@ namespace BravaRio.Services;
 
 /// <summary>
 /// An opened profile: its vault decrypted into a work folder while the program runs, held by an
-/// exclusively opened lock file so that no second window opens it.
+/// exclusively opened lock file so that no second window opens it. The lock file holds a mark while
+/// the session is open; Close clears it once the vault is saved.
 /// </summary>
 public sealed class ProfileSession
 {
@@ -25,6 +26,8 @@ public sealed class ProfileSession
         _header = header;
         _lock = lockFile;
         Recovered = recovered;
+        _lock.WriteByte(1);
+        _lock.Flush(true);
         Directory.CreateDirectory(DataDir);
         Directory.CreateDirectory(CefDir);
     }
@@ -110,11 +113,13 @@ public sealed class ProfileSession
             if (!ProfileVault.CheckKey(vault, key)) throw new VaultAuthenticationException("Passwort falsch");
 
             var work = WorkDirOf(info.Id);
-            // The lock is ours, so a work folder still there belongs to a session that never closed;
-            // it is newer than the vault.
-            var recovered = Directory.Exists(work) && Directory.EnumerateFileSystemEntries(work).Any();
+            // The lock is ours, so a mark left in it belongs to a session that never closed, and its
+            // work folder is newer than the vault. Without the mark, a folder still there is what a
+            // clean Close could not delete.
+            var recovered = held.Length > 0 && Directory.Exists(work) && Directory.EnumerateFileSystemEntries(work).Any();
             if (!recovered)
             {
+                if (Directory.Exists(work)) Directory.Delete(work, true);
                 try { ProfileVault.Open(vault, key, work); }
                 catch
                 {
@@ -150,6 +155,8 @@ public sealed class ProfileSession
         {
             if (_closed) return;
             Save();
+            _lock.SetLength(0);
+            _lock.Flush(true);
             _closed = true;
             try { Directory.Delete(WorkDir, true); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { App.Log(e); }
