@@ -31,6 +31,8 @@ public sealed class DataTests : IDisposable
 
     [Theory]
     [InlineData("example.com/pfad", true, "https://example.com/pfad")]
+    [InlineData("beispiel.рф", true, "https://beispiel.рф")]
+    [InlineData("node.js", false, "https://duckduckgo.com/?q=node.js")]
     [InlineData("localhost:8080", true, "http://localhost:8080")]
     [InlineData("192.168.0.1/admin", true, "http://192.168.0.1/admin")]
     [InlineData("view-source:https://example.com/", true, "view-source:https://example.com/")]

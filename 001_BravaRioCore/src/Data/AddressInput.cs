@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using BravaRio.Core.Filters;
 
 namespace BravaRio.Core.Data;
 
@@ -13,9 +14,9 @@ public static class AddressInput
         @"^(localhost|\d{1,3}(\.\d{1,3}){3}|\[[0-9a-f:.]+\])(:\d{1,5})?([/?#].*)?$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    /// <summary>A dotted host name whose last label looks like a top-level domain.</summary>
+    /// <summary>A dotted host name; its last label must be a top-level domain of the Public Suffix List.</summary>
     private static readonly Regex Host = new(
-        @"^([\p{L}\p{N}]([\p{L}\p{N}-]*[\p{L}\p{N}])?\.)+(\p{L}{2,}|xn--[a-z0-9-]+)(:\d{1,5})?([/?#].*)?$",
+        @"^([\p{L}\p{N}]([\p{L}\p{N}-]*[\p{L}\p{N}])?\.)+(?<tld>\p{L}{2,}|xn--[a-z0-9-]+)(:\d{1,5})?([/?#].*)?$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>The address for the input; blank input gives "".</summary>
@@ -35,7 +36,7 @@ public static class AddressInput
         if (text.Length == 0 || text.Any(char.IsWhiteSpace)) return false;
         if (Schemes.Any(s => text.StartsWith(s, StringComparison.OrdinalIgnoreCase))) url = text;
         else if (Local.IsMatch(text)) url = "http://" + text;
-        else if (Host.IsMatch(text)) url = "https://" + text;
+        else if (Host.Match(text) is { Success: true } host && Domains.IsTopLevelDomain(host.Groups["tld"].Value)) url = "https://" + text;
         return url.Length > 0;
     }
 }

@@ -60,6 +60,9 @@ public static class Domains
         return host;
     }
 
+    /// <summary>True if the list names this label as a top-level domain; Unicode labels are checked as Punycode.</summary>
+    public static bool IsTopLevelDomain(string label) => Rules.Value.IsTopLevel(label);
+
     public static bool IsIp(string host) => IPAddress.TryParse(host, out _);
 
     public static string HostOf(string url) => Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Host is { Length: > 0 }
@@ -110,6 +113,14 @@ public static class Domains
                 set.Add(line.ToLowerInvariant());
             }
             return rules;
+        }
+
+        public bool IsTopLevel(string label)
+        {
+            try { label = new IdnMapping().GetAscii(label).ToLowerInvariant(); }
+            catch (ArgumentException) { return false; }
+            // "*.ck" names "ck" as well, though the list has no plain "ck" rule.
+            return _exact.Contains(label) || _wildcard.Contains(label);
         }
 
         /// <summary>Suffix length in labels (at least 1 — the implicit "*" rule)</summary>

@@ -107,7 +107,7 @@ public sealed class EdgeRuntime
     public async Task ClearBrowsingDataAsync(bool history, bool cookies, bool cache)
     {
         var kinds = (history ? CoreWebView2BrowsingDataKinds.BrowsingHistory : 0)
-                    | (cookies ? CoreWebView2BrowsingDataKinds.Cookies : 0)
+                    | (cookies ? CoreWebView2BrowsingDataKinds.AllSite : 0)
                     | (cache ? CoreWebView2BrowsingDataKinds.DiskCache : 0);
         // Without Edge data there is nothing to clear; a failure must not stop the Chromium part.
         if (kinds == 0 || !IsAvailable || !Directory.Exists(DataFolder)) return;
