@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media.Imaging;
 using BravaRio.Core.Extensions;
 using BravaRio.Services;
@@ -22,29 +21,8 @@ public sealed class ExtensionsPanel : Wpf.Primitives.Popup
         _engine = engine;
         _openUrl = openUrl;
         _openSettings = openSettings;
-        PlacementTarget = target;
-        Placement = Wpf.Primitives.PlacementMode.Bottom;
         // Opens toward the left, like the shields panel.
-        HorizontalOffset = -250;
-        VerticalOffset = 6;
-        StaysOpen = false;
-        // Transparentes Fenster crasht in Wine/Proton (WS_EX_LAYERED) – dort opake Fläche.
-        AllowsTransparency = !Compat.IsWine;
-
-        var border = new Border
-        {
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(16),
-            Padding = new Thickness(14, 12, 14, 12),
-            Child = _root,
-        };
-        border.SetResourceReference(Border.BackgroundProperty, "Bg1");
-        border.SetResourceReference(Border.BorderBrushProperty, "LineBright");
-        border.SetResourceReference(UIElement.EffectProperty, "PopupShadow");
-        border.SetResourceReference(TextElement.FontFamilyProperty, "UiFont");
-        border.SetResourceReference(TextElement.ForegroundProperty, "Text");
-        TextElement.SetFontSize(border, 12.5);
-        Child = border;
+        ShieldsPanel.Frame(this, target, -250, new Thickness(14, 12, 14, 12), _root);
     }
 
     /// <summary>Rebuilds the list from the catalog, so installs and switches made meanwhile show.</summary>

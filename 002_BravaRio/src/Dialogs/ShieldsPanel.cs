@@ -31,23 +31,29 @@ public sealed class ShieldsPanel : Wpf.Primitives.Popup
         _engine = engine;
         _changed = changed;
         _openSettings = openSettings;
-        PlacementTarget = target;
-        Placement = Wpf.Primitives.PlacementMode.Bottom;
         // Moves the popup 300 units left of the target's left edge, so the 360-wide panel opens
         // toward the left.
-        HorizontalOffset = -300;
-        VerticalOffset = 6;
+        Frame(this, target, -300, new Thickness(18, 16, 18, 14), _root);
+    }
+
+    /// <summary>The frame the toolbar panels share: below the target, in the theme's popup look.</summary>
+    internal static void Frame(Wpf.Primitives.Popup popup, UIElement target, double horizontalOffset, Thickness padding, UIElement content)
+    {
+        popup.PlacementTarget = target;
+        popup.Placement = Wpf.Primitives.PlacementMode.Bottom;
+        popup.HorizontalOffset = horizontalOffset;
+        popup.VerticalOffset = 6;
         // Closes the popup on any click outside it.
-        StaysOpen = false;
+        popup.StaysOpen = false;
         // Transparentes Fenster crasht in Wine/Proton (WS_EX_LAYERED) – dort opake Fläche.
-        AllowsTransparency = !Compat.IsWine;
+        popup.AllowsTransparency = !Compat.IsWine;
 
         var border = new Border
         {
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(16),
-            Padding = new Thickness(18, 16, 18, 14),
-            Child = _root,
+            Padding = padding,
+            Child = content,
         };
         border.SetResourceReference(Border.BackgroundProperty, "Bg1");
         border.SetResourceReference(Border.BorderBrushProperty, "LineBright");
@@ -55,7 +61,7 @@ public sealed class ShieldsPanel : Wpf.Primitives.Popup
         border.SetResourceReference(TextElement.FontFamilyProperty, "UiFont");
         border.SetResourceReference(TextElement.ForegroundProperty, "Text");
         TextElement.SetFontSize(border, 12.5);
-        Child = border;
+        popup.Child = border;
     }
 
     /// <summary>
