@@ -62,6 +62,7 @@ public class FilterTests
     [InlineData("/ad\\d\\.gif/", "https://site.test/ad1.gif", true)]
     [InlineData("/ad\\d\\.gif/", "https://site.test/adx.gif", false)]
     [InlineData("/\\.js$/", "https://site.test/a.js", true)]
+    [InlineData("/ad\\u002Fbanner/", "https://site.test/ad/banner", true)]
     [InlineData("/ADS\\d/", "https://site.test/ads1", true)]
     [InlineData("/ADS\\d/$match-case", "https://site.test/ads1", false)]
     [InlineData("||site.test/#promo", "https://site.test/#promo", true)]

@@ -33,6 +33,11 @@ public sealed class ProfileTests : IDisposable
     [Fact]
     public void Saved_folder_opens_again_without_caches_and_locks()
     {
+        // A file that opens but fails to read, as a range locked by a running browser does, is left out.
+        var unreadable = Path.Combine(_dir, "arbeit", "Default", "History");
+        Directory.CreateDirectory(Path.GetDirectoryName(unreadable)!);
+        if (OperatingSystem.IsLinux())
+            File.CreateSymbolicLink(unreadable, "/proc/self/mem");
         SaveFolder(("Default/Bookmarks", "{}"u8.ToArray()), ("prefs.json", "[1]"u8.ToArray()),
             ("Default/Cache/data_0", [1, 2]), ("Default/LOCK", []));
 
@@ -42,6 +47,7 @@ public sealed class ProfileTests : IDisposable
         Assert.Equal("[1]", File.ReadAllText(Path.Combine(Target, "prefs.json")));
         Assert.False(Directory.Exists(Path.Combine(Target, "Default", "Cache")));
         Assert.False(File.Exists(Path.Combine(Target, "Default", "LOCK")));
+        Assert.False(File.Exists(Path.Combine(Target, "Default", "History")));
         Assert.False(File.Exists(Path.Combine(Target, ".profil.zip.tmp")));
         Assert.False(File.Exists(Vault + ".neu"));
     }

@@ -242,7 +242,7 @@ public static class Crx
                 continue;
             }
             int len = (int)ReadVarint(header, ref pos);
-            if (len < 0 || pos + len > header.Length)
+            if (len < 0 || len > header.Length - pos)
                 throw new CrxFormatException("CRX3-Kopf ist beschädigt");
             ReadOnlySpan<byte> inner = header.Slice(pos, len);
             pos += len;
@@ -287,7 +287,7 @@ public static class Crx
                 continue;
             }
             int len = (int)ReadVarint(message, ref pos);
-            if (len < 0 || pos + len > message.Length)
+            if (len < 0 || len > message.Length - pos)
                 throw new CrxFormatException("CRX3-Kopf ist beschädigt");
             if (field == wanted)
                 return message.Slice(pos, len).ToArray();

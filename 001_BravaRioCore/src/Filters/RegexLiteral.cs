@@ -42,7 +42,23 @@ internal static class RegexLiteral
                 char next = pattern[i + 1];
                 i++;
                 // Buchstabe oder Ziffer nach dem \ ist Sonderbedeutung, nicht der Buchstabe: \d, \w, \L …
-                if (!char.IsAsciiLetterOrDigit(next)) lit = next; else Close();
+                if (!char.IsAsciiLetterOrDigit(next)) lit = next;
+                else
+                {
+                    // The digits of \x41, \u0041 and \012, the letter of \cX and the name of \k<name>
+                    // belong to the escape, not to the text.
+                    i = next switch
+                    {
+                        'x' => i + 2,
+                        'u' => i + 4,
+                        'c' => i + 1,
+                        'k' when i + 1 < pattern.Length => Math.Max(i, pattern.IndexOf(pattern[i + 1] == '<' ? '>' : '\'', i + 2)),
+                        _ => i,
+                    };
+                    while (char.IsAsciiDigit(next) && i + 1 < pattern.Length && char.IsAsciiDigit(pattern[i + 1]))
+                        i++;
+                    Close();
+                }
             }
             else if (c == '[')
             {

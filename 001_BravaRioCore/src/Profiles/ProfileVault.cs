@@ -110,10 +110,15 @@ public static class ProfileVault
                             // Sharing ReadWrite and Delete lets files still held open by a running
                             // browser be read.
                             using var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                            // Read whole before the entry is made: a read that fails midway skips the
+                            // file instead of storing it cut short.
+                            var data = new MemoryStream();
+                            src.CopyTo(data);
+                            data.Position = 0;
                             var entry = zip.CreateEntry(rel, CompressionLevel.Fastest);
                             entry.LastWriteTime = File.GetLastWriteTime(file);
                             using var dst = entry.Open();
-                            src.CopyTo(dst);
+                            data.CopyTo(dst);
                         }
                         catch (IOException) { } // file in use (lock/socket) — skip
                         catch (UnauthorizedAccessException) { }
@@ -156,10 +161,11 @@ public static class ProfileVault
             // whole open.
             if (!dest.StartsWith(basePath, StringComparison.OrdinalIgnoreCase)) continue; // zip-slip protection
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            using var src = entry.Open();
-            using var dst = File.Create(dest);
-            src.CopyTo(dst);
-            // Restores the timestamp recorded in Save.
+            using (var src = entry.Open())
+            using (var dst = File.Create(dest))
+                src.CopyTo(dst);
+            // Restores the timestamp recorded in Save, once the file is closed so that no later
+            // flush overwrites it.
             File.SetLastWriteTime(dest, entry.LastWriteTime.LocalDateTime);
         }
     }
