@@ -990,7 +990,11 @@ public partial class MainWindow : Window
             cancel.Visibility = download.Done || download.Failed ? Visibility.Collapsed : Visibility.Visible;
             bar.Visibility = download.Done ? Visibility.Collapsed : Visibility.Visible;
         }
-        download.PropertyChanged += (_, _) => Sync();
+        // Subscribed only while the row is shown: a redraw drops the row, and Unloaded lets go of
+        // the download, so old rows neither stay alive nor keep updating.
+        PropertyChangedEventHandler onChange = (_, _) => Sync();
+        border.Loaded += (_, _) => download.PropertyChanged += onChange;
+        border.Unloaded += (_, _) => download.PropertyChanged -= onChange;
         Sync();
         buttons.Children.Add(open);
         buttons.Children.Add(folder);
@@ -1409,8 +1413,10 @@ public partial class MainWindow : Window
     {
         ToastText.Text = text;
         Toast_Show();
-        // Restarting the timer makes each new message get its full display time.
+        // Restarting the timer makes each new message get its full display time, the default one
+        // unless StatusFlash sets its own afterwards.
         _toastTimer.Stop();
+        _toastTimer.Interval = TimeSpan.FromSeconds(2.6);
         _toastTimer.Start();
     }
 

@@ -83,6 +83,8 @@ public sealed class EdgeTabView : ITabView, IDisposable
         {
             App.Log(ex);
             _ready.TrySetException(ex);
+            // A tab closed while starting fails with it; that says nothing about the runtime.
+            if (_disposed) return;
             EdgeRuntime.MarkFailed();
             _tab.SetStatus("Edge-Engine konnte nicht starten: " + ex.Message);
             // On startup failure, the URL the user asked for is reopened on the Chromium engine,

@@ -217,9 +217,10 @@ internal sealed class NeoLoadHandler : LoadHandler
                 "für die Seite ausschalten.",
             _ => "Die Seite konnte nicht geladen werden.",
         };
-        var url = e.FailedUrl;
-        BrowserTab.Dispatch(() => e.Frame.LoadUrl(NeoScheme.ErrorUrl(url, text,
-            $"{e.ErrorCode} ({(int)e.ErrorCode})")));
+        // The frame is released when this callback returns, so the error page goes through the
+        // tab, built here while the event's values are still at hand.
+        var page = NeoScheme.ErrorUrl(e.FailedUrl, text, $"{e.ErrorCode} ({(int)e.ErrorCode})");
+        BrowserTab.Dispatch(() => _tab.Load(page));
     }
 }
 

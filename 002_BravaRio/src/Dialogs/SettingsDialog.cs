@@ -275,8 +275,8 @@ public sealed class SettingsDialog : NeonWindow
         async Task ReloadFiltersAsync()
         {
             // Not forced, unlike "Jetzt aktualisieren", so lists that were already loaded are not
-            // fetched again.
-            await _engine.UpdateFiltersAsync(false);
+            // fetched again. A failure is logged, and the rebuild still applies the toggle.
+            try { await _engine.UpdateFiltersAsync(false); } catch (Exception ex) { App.Log(ex); }
             _engine.RebuildFilters();
             if (_current == "filter") Show("filter");
         }
@@ -336,8 +336,14 @@ public sealed class SettingsDialog : NeonWindow
         {
             var dlg = new ClearDataDialog { Owner = this };
             if (dlg.ShowDialog() != true) return;
-            // The message appears only after clearing has finished.
-            await _engine.ClearBrowsingDataAsync(dlg.History, dlg.Cookies, dlg.Cache);
+            // The message appears only after clearing has finished, and tells a failure as one.
+            try { await _engine.ClearBrowsingDataAsync(dlg.History, dlg.Cookies, dlg.Cache); }
+            catch (Exception ex)
+            {
+                App.Log(ex);
+                MessageDialog.Show(this, "Browserdaten", "Löschen fehlgeschlagen: " + ex.Message, MessageBoxButton.OK, DialogIcon.Error);
+                return;
+            }
             MessageDialog.Show(this, "Browserdaten", "Gelöscht.", MessageBoxButton.OK, DialogIcon.Info);
         };
         p.Children.Add(clear);
@@ -472,7 +478,12 @@ public sealed class SettingsDialog : NeonWindow
             remove.Click += async (_, _) =>
             {
                 if (MessageDialog.Show(this, "Erweiterung entfernen", $"„{ext.Name}“ und ihre Daten entfernen?", MessageBoxButton.OKCancel, DialogIcon.Question) != MessageBoxResult.OK) return;
-                await _engine.Edge.RemoveAsync(ext.Id);
+                try { await _engine.Edge.RemoveAsync(ext.Id); }
+                catch (Exception ex)
+                {
+                    App.Log(ex);
+                    MessageDialog.Show(this, "Erweiterung entfernen", "Entfernen fehlgeschlagen: " + ex.Message, MessageBoxButton.OK, DialogIcon.Error);
+                }
                 Show("erweiterungen");
             };
             DockPanel.SetDock(remove, Dock.Right);
@@ -493,8 +504,11 @@ public sealed class SettingsDialog : NeonWindow
             toggle.WithResource(FrameworkElement.StyleProperty, "ToggleSwitch");
             toggle.Click += async (_, _) =>
             {
-                // Failures are only logged; the page is not redrawn.
-                try { await _engine.Edge.SetEnabledAsync(ext.Id, toggle.IsChecked == true); } catch (Exception ex) { App.Log(ex); }
+                // On a failure the catalog and the switch go back, so the switch shows whether the
+                // extension runs; the page is not redrawn.
+                var on = toggle.IsChecked == true;
+                try { await _engine.Edge.SetEnabledAsync(ext.Id, on); }
+                catch (Exception ex) { App.Log(ex); _engine.Extensions.SetEnabled(ext.Id, !on); toggle.IsChecked = !on; }
             };
             DockPanel.SetDock(toggle, Dock.Right);
             items.Children.Add(toggle);
