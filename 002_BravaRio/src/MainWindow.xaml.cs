@@ -33,7 +33,8 @@ public partial class MainWindow : Window
     private readonly Stack<string> _closedTabs = new();   // Strg+Umschalt+T
     private readonly AppSettings _settings = AppSettings.Load();
     private readonly DispatcherTimer _autoSave = new();
-    private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(2.6) };
+    private static readonly TimeSpan ToastTime = TimeSpan.FromSeconds(2.6);
+    private readonly DispatcherTimer _toastTimer = new() { Interval = ToastTime };
     private BrowserTab? _active;
     private bool _closing, _closeConfirmed, _fullscreen;
     private WindowState _stateBeforeFullscreen;
@@ -1416,7 +1417,7 @@ public partial class MainWindow : Window
         // Restarting the timer makes each new message get its full display time, the default one
         // unless StatusFlash sets its own afterwards.
         _toastTimer.Stop();
-        _toastTimer.Interval = TimeSpan.FromSeconds(2.6);
+        _toastTimer.Interval = ToastTime;
         _toastTimer.Start();
     }
 
