@@ -371,11 +371,11 @@ public sealed class FilterEngine
 				// A word qualifies only if the URL word it matches can't be longer. An adjacent
 				// '*' or an unanchored edge could extend it: "ads*" also matches "adserver", whose
 				// URL word is "adserver".
-				var bordered = start == 0 ? r.AnchorDomain || r.AnchorStart : p[start - 1] != '*';
-				var leftEnds = i == p.Length ? r.AnchorEnd : p[i] != '*';
+				var startBordered = start == 0 ? r.AnchorDomain || r.AnchorStart : p[start - 1] != '*';
+				var endBordered = i == p.Length ? r.AnchorEnd : p[i] != '*';
 				// Lookups use the lowercased URL. $match-case rules therefore get no token and are
 				// indexed by page domain or not at all.
-				if (bordered && leftEnds && !r.MatchCase)
+				if (startBordered && endBordered && !r.MatchCase)
 					tokens.Add(p[start..i]);
 			}
 			return tokens;

@@ -8,7 +8,7 @@ using System.Text;
 namespace BravaRio.Core.Profiles;
 
 /// <summary>
-/// Encrypted .neu container:
+/// Encrypted vault container:
 /// [VaultHeader 41 bytes] then a stream of chunks: [plainLen int32 LE][ciphertext][tag 16].
 /// The entire header (41 bytes) is Additional Authenticated Data. Each chunk has its own
 /// nonce (base nonce XOR the chunk number in the last 8 bytes). Chunks are <=1 MiB, so
@@ -79,7 +79,7 @@ public static class ProfileVault
         return VaultHeader.Read(fs);
     }
 
-    /// <summary>Compresses the user directory as ZIP, encrypts it into the .neu container. Write is atomic via a temp file → rename.</summary>
+    /// <summary>Compresses the user directory as ZIP, encrypts it into the vault container. Write is atomic via a temp file → rename.</summary>
     public static void Save(string sourceDir, string vaultFile, byte[] key, VaultHeader header,
         Func<string, bool>? exclude = null)
     {
@@ -410,10 +410,9 @@ public static class ProfileVault
             }
 
             var plain = new byte[plainLen];
-            bool ok;
             var nonce = Nonce(_header.BaseNonce, _index);
             // Can only tell afterwards whether the chunk was the last one — try both flag values
-            ok = TryDecrypt(nonce, ct, tag, plain, Aad(_head, _index, false))
+            var ok = TryDecrypt(nonce, ct, tag, plain, Aad(_head, _index, false))
                  || (TryDecrypt(nonce, ct, tag, plain, Aad(_head, _index, true)) && (_final = true));
             if (!ok)
                 throw new VaultAuthenticationException(

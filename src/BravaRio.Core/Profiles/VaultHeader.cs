@@ -5,7 +5,7 @@ using System.IO;
 namespace BravaRio.Core.Profiles;
 
 /// <summary>
-/// Cleartext database file format header (.neu): Magic(8) + Version(1) + Iterations(4, little endian) + Salt(16) + Base nonce(12).
+/// Cleartext header of a vault file: Magic(8) + Version(1) + Iterations(4, little endian) + Salt(16) + Base nonce(12).
 /// </summary>
 public sealed record VaultHeader(int Iterations, byte[] Salt, byte[] BaseNonce)
 {

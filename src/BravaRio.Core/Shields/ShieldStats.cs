@@ -3,7 +3,7 @@ namespace BravaRio.Core.Shields;
 /// <summary>Statistiken des Schutzes (nur im Arbeitsspeicher).</summary>
 public sealed class ShieldStats
 {
-    private int _ads, _upgraded, _scripts, _params;
+    private int _blocked, _upgraded, _scripts, _params;
     private readonly object _gate = new();
     private readonly List<string> _recent = [];
 
@@ -11,20 +11,20 @@ public sealed class ShieldStats
     /// Counters are read without the lock. Each value is current on its own, but not consistent
     /// with the others.
     /// </summary>
-    public int Blocked => _ads;
+    public int Blocked => _blocked;
     public int Upgraded => _upgraded;
     public int ScriptsBlocked => _scripts;
     public int ParamsRemoved => _params;
 
     public void Reset()
     {
-        _ads = _upgraded = _scripts = _params = 0;
+        _blocked = _upgraded = _scripts = _params = 0;
         lock (_gate) _recent.Clear();
     }
 
     public void AddBlocked(string url)
     {
-        Interlocked.Increment(ref _ads);
+        Interlocked.Increment(ref _blocked);
         lock (_gate)
         {
             _recent.Add(url);

@@ -34,13 +34,13 @@ public static class StreamingSites
             if (Domains.IsSameOrSubdomain(host, root))
                 return true;
         var registrable = Domains.RegistrableDomain(host);
-        return Domains_.Contains(registrable) && !HostOnly.Contains(registrable);
+        return RegistrableDomains.Contains(registrable) && !HostOnly.Contains(registrable);
     }
 
     /// <summary>
     /// These are registrable domains; every subdomain counts unless the domain is in HostOnly.
     /// </summary>
-    private static readonly HashSet<string> Domains_ = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> RegistrableDomains = new(StringComparer.Ordinal)
     {
         "netflix.com", "primevideo.com", "disneyplus.com", "disney-plus.net",
         "joyn.de", "joyn.at", "joyn.ch", "wowtv.de", "sky.de", "skyq.de",
