@@ -133,7 +133,7 @@ public partial class MainWindow : Window
     /// An empty or whitespace home page falls back to the internal start page.
     /// </summary>
     private string HomeUrl => string.IsNullOrWhiteSpace(_engine.Data.Prefs.HomePage)
-        ? "neo://start/" : _engine.Data.Prefs.HomePage;
+        ? NeoScheme.StartUrl : _engine.Data.Prefs.HomePage;
 
     // ------------------------------------------------------------------ Tabs --
 
@@ -485,11 +485,11 @@ public partial class MainWindow : Window
     }
 
     private void OnNewTab(object sender, RoutedEventArgs e) => NewTab();
-    private void OnNewPrivateTab(object sender, RoutedEventArgs e) => AddTab("neo://start/", true, true);
+    private void OnNewPrivateTab(object sender, RoutedEventArgs e) => AddTab(NeoScheme.StartUrl, true, true);
 
     private void NewTab()
     {
-        AddTab("neo://start/");
+        AddTab(NeoScheme.StartUrl);
         AddressBox.Focus();
     }
 
@@ -1065,7 +1065,7 @@ public partial class MainWindow : Window
     {
         var menu = new System.Windows.Controls.ContextMenu { PlacementTarget = MenuButton, Placement = PlacementMode.Bottom };
         Item("Neuer Tab", NewTab, "Strg+T");
-        Item("Neuer privater Tab", () => AddTab("neo://start/", true, true), "Strg+Umschalt+N");
+        Item("Neuer privater Tab", () => AddTab(NeoScheme.StartUrl, true, true), "Strg+Umschalt+N");
         if (_closedTabs.Count > 0) Item("Geschlossenen Tab wieder öffnen", ReopenClosed, "Strg+Umschalt+T");
         Sep();
         Item("Verlauf", () => ToggleSide("history"), "Strg+H");
@@ -1209,7 +1209,7 @@ public partial class MainWindow : Window
                 NewTab();
                 break;
             case Key.N when ctrl && shift:
-                AddTab("neo://start/", true, true);
+                AddTab(NeoScheme.StartUrl, true, true);
                 break;
             case Key.W when ctrl:
             case Key.F4 when ctrl:

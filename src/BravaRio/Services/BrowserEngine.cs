@@ -121,7 +121,7 @@ public sealed class BrowserEngine
         }
         settings.RegisterScheme(new CefCustomScheme
         {
-            SchemeName = "neo",
+            SchemeName = NeoScheme.Name,
             SchemeHandlerFactory = new NeoScheme(engine),
             IsStandard = true,
             IsSecure = true,
@@ -184,7 +184,7 @@ public sealed class BrowserEngine
         });
         // The handler factory given in Start serves the global context. The private context needs
         // its own registration so neo: pages load there too.
-        PrivateContext.RegisterSchemeHandlerFactory("neo", "", new NeoScheme(this));
+        PrivateContext.RegisterSchemeHandlerFactory(NeoScheme.Name, "", new NeoScheme(this));
         ApplyGlobalPreferences(PrivateContext);
         return PrivateContext;
     }
