@@ -63,7 +63,7 @@ public partial class App : Application
         {
             engine = BrowserEngine.Start(session);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log(ex);
             MessageDialog.Show(null, "BravaRio", $"Chromium konnte nicht gestartet werden:\n\n{ex.Message}",
@@ -92,16 +92,16 @@ public partial class App : Application
     public static void LoadTheme(string theme)
     {
         // The static string.Equals also accepts null, so a missing setting falls back to Neon.
-        var name = string.Equals(theme, "Dark", System.StringComparison.OrdinalIgnoreCase) ? "Dark" : "Neon";
+        var name = string.Equals(theme, "Dark", StringComparison.OrdinalIgnoreCase) ? "Dark" : "Neon";
         IsDark = name == "Dark";
         // Clearing first stops repeated theme switches from stacking dictionaries. Browser.xaml is
         // added last, so it wins on duplicate keys.
         Current.Resources.MergedDictionaries.Clear();
         Current.Resources.MergedDictionaries.Add(CompanyBranding.LoadTheme(
-            new System.Uri($"pack://application:,,,/BravaRio;component/Themes/{name}.xaml")));
+            new Uri($"pack://application:,,,/BravaRio;component/Themes/{name}.xaml")));
         Current.Resources.MergedDictionaries.Add(new ResourceDictionary
         {
-            Source = new System.Uri($"pack://application:,,,/BravaRio;component/Themes/Browser.xaml")
+            Source = new Uri("pack://application:,,,/BravaRio;component/Themes/Browser.xaml")
         });
         // Runs only after both dictionaries are in place, so it reads the new theme.
         Palette.Capture();
@@ -121,12 +121,12 @@ public partial class App : Application
         catch { MessageBox.Show(e.Exception.ToString(), "BravaRio – Fehler"); }
     }
 
-    public static void Log(System.Exception ex)
+    public static void Log(Exception ex)
     {
         try
         {
             File.AppendAllText(Path.Combine(AppPaths.Root, "fehler.log"),
-                $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}] {ex}\n\n");
+                $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {ex}\n\n");
         }
         catch { }
     }

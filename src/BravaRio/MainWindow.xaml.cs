@@ -680,24 +680,23 @@ public partial class MainWindow : Window
 
             var button = new Button { Content = content, ToolTip = bookmark.Url ?? bookmark.Title };
             button.SetResourceReference(FrameworkElement.StyleProperty, "BookmarkButton");
-            var bm = bookmark;
             button.Click += (_, _) =>
             {
-                if (bm.IsFolder)
+                if (bookmark.IsFolder)
                 {
-                    ShowFolderMenu(bm, button);
+                    ShowFolderMenu(bookmark, button);
                     return;
                 }
 
                 // Ctrl+click opens in a background tab. Otherwise the bookmark loads in the active
                 // tab.
-                if (Keyboard.Modifiers == ModifierKeys.Control) AddTab(bm.Url!, false);
-                else _active?.Load(bm.Url!);
+                if (Keyboard.Modifiers == ModifierKeys.Control) AddTab(bookmark.Url!, false);
+                else _active?.Load(bookmark.Url!);
             };
             button.MouseUp += (_, e) =>
             {
-                if (e.ChangedButton == MouseButton.Middle && bm.Url is not null) AddTab(bm.Url, false);
-                else if (e.ChangedButton == MouseButton.Right) ShowBookmarkMenu(bm, button);
+                if (e.ChangedButton == MouseButton.Middle && bookmark.Url is not null) AddTab(bookmark.Url, false);
+                else if (e.ChangedButton == MouseButton.Right) ShowBookmarkMenu(bookmark, button);
             };
             BookmarksPanel.Children.Add(button);
         }
@@ -716,9 +715,8 @@ public partial class MainWindow : Window
         foreach (var child in folder.Children ?? new List<Bookmark>())
         {
             var item = new MenuItem { Header = child.Title };
-            var bm = child;
-            if (bm.IsFolder) item.Click += (_, _) => ShowFolderMenu(bm, target);
-            else item.Click += (_, _) => _active?.Load(bm.Url!);
+            if (child.IsFolder) item.Click += (_, _) => ShowFolderMenu(child, target);
+            else item.Click += (_, _) => _active?.Load(child.Url!);
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0)
@@ -891,14 +889,13 @@ public partial class MainWindow : Window
                         if (filter.Length > 0 && !bookmark.IsFolder
                             && !bookmark.Title.Contains(filter, StringComparison.OrdinalIgnoreCase)
                             && bookmark.Url?.Contains(filter, StringComparison.OrdinalIgnoreCase) != true) continue;
-                        var bm = bookmark;
                         var row = ListRow(bookmark.Title, bookmark.Url ?? $"{bookmark.Children?.Count ?? 0} Einträge", bookmark.IsFolder ? "\uE8B7" : "\uE735",
-                            () => { if (!bm.IsFolder) _active?.Load(bm.Url!); });
+                            () => { if (!bookmark.IsFolder) _active?.Load(bookmark.Url!); });
                         // Each nesting level is indented by 16 px.
                         row.Margin = new Thickness(depth * 16, 0, 0, 0);
                         row.MouseUp += (_, e) =>
                         {
-                            if (e.ChangedButton == MouseButton.Right) ShowBookmarkMenu(bm, row);
+                            if (e.ChangedButton == MouseButton.Right) ShowBookmarkMenu(bookmark, row);
                         };
                         SideList.Children.Add(row);
                         if (bookmark.Children is not null) Add(bookmark.Children, depth + 1);

@@ -263,8 +263,7 @@ internal sealed class NeoRenderHandler : IRenderProcessMessageHandler
         }
 
         // uBlock cosmetic filtering: hide what is statically known.
-        CosmeticResult cosmetic = engine.Policy.CosmeticFor(
-            frame.IsMain ? url : topPage);
+        CosmeticResult cosmetic = engine.Policy.CosmeticFor(topPage);
         // An empty selector list injects nothing.
         if (cosmetic.Selectors.Count > 0)
         {

@@ -167,9 +167,8 @@ public sealed class ProfileWindow : Controls.NeonWindow
             texts.Children.Add(info);
             row.Children.Add(texts);
             item.Child = row;
-            var capturedInfo = profile;
             // Each row's handler selects the profile that row was built from.
-            item.MouseLeftButtonUp += (_, _) => Select(capturedInfo);
+            item.MouseLeftButtonUp += (_, _) => Select(profile);
             _list.Children.Add(item);
         }
 
@@ -259,8 +258,7 @@ public sealed class ProfileWindow : Controls.NeonWindow
             {
                 // AES-Entschlüsselung über die ganze Datenbank kann je nach Größe ein paar Sekunden dauern,
                 // daher im Hintergrund – der Zustand ist durch open.IsEnabled = false abgesichert.
-                var session = await Task.Run(() => ProfileSession.Open(p, password));
-                _result = session;
+                _result = await Task.Run(() => ProfileSession.Open(p, password));
                 // Setting DialogResult closes the window, and Choose then returns _result.
                 DialogResult = true;
             }
@@ -396,8 +394,7 @@ public sealed class ProfileWindow : Controls.NeonWindow
             {
                 // Only plain values are captured, so no UI control is touched from the background
                 // thread.
-                var session = await Task.Run(() => ProfileSession.Create(n, protection, password));
-                _result = session;
+                _result = await Task.Run(() => ProfileSession.Create(n, protection, password));
                 DialogResult = true;
             }
             catch (Exception e)

@@ -99,7 +99,7 @@ public sealed class SettingsDialog : NeonWindow
             if ((string?)b.Tag == id)
                 b.WithResource(Control.BackgroundProperty, "Bg3");
             else
-                ((DependencyObject)b).ClearValue(Control.BackgroundProperty);
+                b.ClearValue(Control.BackgroundProperty);
         }
         var p = new StackPanel();
         switch (id)
@@ -233,10 +233,9 @@ public sealed class SettingsDialog : NeonWindow
             }.WithResource(TextBlock.ForegroundProperty, state.Error is not null ? "Danger" : "TextMute");
             panel.Children.Add(line);
             box.Content = panel;
-            var id = info.Id;
             // The reload runs without being awaited. The dialog stays usable, and the page is
             // redrawn on completion only if it is still the filter page.
-            box.Click += (_, _) => { filters.SetEnabled(id, box.IsChecked == true); _ = ReloadFiltersAsync(); };
+            box.Click += (_, _) => { filters.SetEnabled(info.Id, box.IsChecked == true); _ = ReloadFiltersAsync(); };
             p.Children.Add(box);
         }
 
@@ -296,8 +295,7 @@ public sealed class SettingsDialog : NeonWindow
         {
             var row = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
             var reset = new Button { Content = "Zurücksetzen" };
-            var h = host;
-            reset.Click += (_, _) => { store.Reset(h); Show("seiten"); };
+            reset.Click += (_, _) => { store.Reset(host); Show("seiten"); };
             DockPanel.SetDock(reset, Dock.Right);
             row.Children.Add(reset);
             var text = new StackPanel();

@@ -247,9 +247,8 @@ public sealed class BrowserEngine
         // With force set, the engine is rebuilt even when no list changed.
         if (changed > 0 || force)
         {
-            var p = Policy;
             // The engine is built on the thread pool so large lists don't block the caller.
-            p.Engine = await Task.Run(Filters.BuildEngine, ct);
+            Policy.Engine = await Task.Run(Filters.BuildEngine, ct);
             FiltersReloaded?.Invoke();
         }
     }
