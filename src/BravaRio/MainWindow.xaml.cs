@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         SizeChanged += (_, _) => LayoutTabs();
         StateChanged += (_, _) => MaxButton.Content = WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
 
-        _toastTimer.Tick += (_, _) => { Toast_Hide(); _toastTimer.Stop(); };
+        _toastTimer.Tick += (_, _) => { HideToast(); _toastTimer.Stop(); };
 
         // Auto-Speichern
         var minutes = Math.Max(0, prefs.AutoSaveMinutes);
@@ -1410,7 +1410,7 @@ public partial class MainWindow : Window
     private void Toast(string text)
     {
         ToastText.Text = text;
-        Toast_Show();
+        ShowToast();
         // Restarting the timer makes each new message get its full display time, the default one
         // unless StatusFlash sets its own afterwards.
         _toastTimer.Stop();
@@ -1418,13 +1418,13 @@ public partial class MainWindow : Window
         _toastTimer.Start();
     }
 
-    private void Toast_Show()
+    private void ShowToast()
     {
         ToastBox.Visibility = Visibility.Visible;
         UpdateAirspace();
     }
 
-    private void Toast_Hide()
+    private void HideToast()
     {
         ToastBox.Visibility = Visibility.Collapsed;
         UpdateAirspace();

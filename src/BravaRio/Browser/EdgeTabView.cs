@@ -167,15 +167,15 @@ public sealed class EdgeTabView : ITabView, IDisposable
                 core.NavigateToString(BlockedPage(url));
                 return;
             }
-            // red != url prevents a redirect onto itself from cancelling and renavigating forever.
-            if (v.Kind == VerdictKind.Redirect && v.RedirectUrl is { } red && red != url)
+            // redirect != url prevents a redirect onto itself from cancelling and renavigating forever.
+            if (v.Kind == VerdictKind.Redirect && v.RedirectUrl is { } redirect && redirect != url)
             {
                 e.Cancel = true;
                 // The mapping from upgraded URL to original URL is what UpgradedFrom reads in
                 // OnNavigationCompleted.
-                if (v.Upgraded) { _tab.Stats.AddUpgraded(); _tab.RememberUpgrade(red, url); }
+                if (v.Upgraded) { _tab.Stats.AddUpgraded(); _tab.RememberUpgrade(redirect, url); }
                 if (v.ParamsRemoved > 0) _tab.Stats.AddParamsRemoved(v.ParamsRemoved);
-                Navigate(red);
+                Navigate(redirect);
                 return;
             }
             if (_tab.Engine.Data.Prefs.SendGpc) { e.RequestHeaders.SetHeader("Sec-GPC", "1"); e.RequestHeaders.SetHeader("DNT", "1"); }
@@ -271,11 +271,11 @@ public sealed class EdgeTabView : ITabView, IDisposable
                 return;
             // A redirect that equals the request URL falls through and is treated like an allowed
             // request.
-            case VerdictKind.Redirect when v.RedirectUrl is { } red && red != url:
+            case VerdictKind.Redirect when v.RedirectUrl is { } redirect && redirect != url:
                 if (v.Upgraded) _tab.Stats.AddUpgraded();
                 if (v.ParamsRemoved > 0) _tab.Stats.AddParamsRemoved(v.ParamsRemoved);
                 // 307 keeps the request method and body on the redirected request.
-                e.Response = _env.CreateWebResourceResponse(null, 307, "Temporary Redirect", "Location: " + red);
+                e.Response = _env.CreateWebResourceResponse(null, 307, "Temporary Redirect", "Location: " + redirect);
                 return;
         }
         if (engine.Data.Prefs.SendGpc)

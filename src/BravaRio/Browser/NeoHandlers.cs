@@ -31,11 +31,10 @@ internal sealed class NeoRequestHandler : RequestHandler
         // Chromium.
         if (frame.IsMain)
         {
-            // 2.0 engine switch: decide before Blink loads a byte. The tab
-            // hits its own recline path (RequestEngineSwitch navigates the
-            // URL in Edge and cancels this one).
-            var offEngine = _tab.Engine.EngineFor(request.Url, _tab.IsPrivate, TabEngine.Chromium);
-            if (offEngine == TabEngine.Edge)
+            // The engine is chosen before Blink loads a byte. For Edge, RequestEngineSwitch opens
+            // the URL in an Edge tab and this navigation is cancelled.
+            var targetEngine = _tab.Engine.EngineFor(request.Url, _tab.IsPrivate, TabEngine.Chromium);
+            if (targetEngine == TabEngine.Edge)
             {
                 _tab.RequestEngineSwitch(request.Url, TabEngine.Edge);
                 return true;

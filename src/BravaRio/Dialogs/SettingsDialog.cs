@@ -471,7 +471,7 @@ public sealed class SettingsDialog : NeonWindow
             // and "Manifest V0" in the text. Exceptions of other types still propagate.
             try { manifest = ExtensionManifest.Read(folder, "de"); } catch (CrxFormatException) { }
 
-            var items = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
+            var row = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
             var remove = new Button { Content = "Entfernen", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             remove.Click += async (_, _) =>
             {
@@ -485,7 +485,7 @@ public sealed class SettingsDialog : NeonWindow
                 Show("erweiterungen");
             };
             DockPanel.SetDock(remove, Dock.Right);
-            items.Children.Add(remove);
+            row.Children.Add(remove);
 
             var options = manifest?.OptionsPath;
             if (options is not null)
@@ -495,7 +495,7 @@ public sealed class SettingsDialog : NeonWindow
                 var openOptions = new Button { Content = "Optionen", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, IsEnabled = ext.Enabled };
                 openOptions.Click += (_, _) => { OpenAfterClose = EdgeRuntime.PageUrl(ext.Id, options); DialogResult = true; };
                 DockPanel.SetDock(openOptions, Dock.Right);
-                items.Children.Add(openOptions);
+                row.Children.Add(openOptions);
             }
 
             var toggle = new CheckBox { IsChecked = ext.Enabled, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0), ToolTip = "An/Aus" };
@@ -509,11 +509,11 @@ public sealed class SettingsDialog : NeonWindow
                 catch (Exception ex) { App.Log(ex); _engine.Extensions.SetEnabled(ext.Id, !on); toggle.IsChecked = !on; }
             };
             DockPanel.SetDock(toggle, Dock.Right);
-            items.Children.Add(toggle);
+            row.Children.Add(toggle);
 
             var icon = ExtensionsPanel.Icon(folder, manifest?.IconPath, 28);
             DockPanel.SetDock(icon, Dock.Left);
-            items.Children.Add(icon);
+            row.Children.Add(icon);
 
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             text.Children.Add(new TextBlock { Text = ext.Name, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
@@ -523,8 +523,8 @@ public sealed class SettingsDialog : NeonWindow
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap,
             }.WithResource(TextBlock.ForegroundProperty, "TextMute"));
-            items.Children.Add(text);
-            p.Children.Add(items);
+            row.Children.Add(text);
+            p.Children.Add(row);
         }
 
         p.Children.Add(Label("Gut zu wissen"));

@@ -207,8 +207,8 @@ public sealed class BrowserEngine
                 // earlier Block.
                 ctx.SetContentSetting(origin, null, ContentSettingTypes.Javascript,
                     shields.EffectiveBlockScripts ? ContentSettingValues.Block : ContentSettingValues.Default);
-                var dlg = shields.EffectiveCookies == CookieMode.BlockAll ? ContentSettingValues.Block : ContentSettingValues.Default;
-                ctx.SetContentSetting(origin, null, ContentSettingTypes.Cookies, dlg);
+                var siteCookies = shields.EffectiveCookies == CookieMode.BlockAll ? ContentSettingValues.Block : ContentSettingValues.Default;
+                ctx.SetContentSetting(origin, null, ContentSettingTypes.Cookies, siteCookies);
                 // Here the origin is the secondary (top-level) pattern. AllowAll sets Allow there;
                 // every other mode resets to Default.
                 ctx.SetContentSetting(null, origin, ContentSettingTypes.Cookies,
